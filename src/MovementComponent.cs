@@ -1,8 +1,6 @@
 using UnityEngine;
-using Debugger;
 using System.Collections.Generic;
 using BattleManager.Matrix2D;
-using UnityEngine.Profiling;
 
 namespace BattleManager
 {
@@ -137,6 +135,8 @@ namespace BattleManager
             _actor.ActorBeforeBreakoutEvent += actorBreakout;
 
             _actor.ActorSpecailDeadEvent += actorDead;
+
+            StopMove();
         }
 
         public override void Start()

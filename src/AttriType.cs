@@ -1,0 +1,7 @@
+namespace BattleManager
+{
+    public enum AttriType
+    {
+        moveSpeed
+    }
+}

@@ -1,0 +1,8 @@
+namespace BattleManager
+{
+    public enum CollisionPriority
+    {
+        StopMoving,
+        Moving
+    }
+}

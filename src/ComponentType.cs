@@ -1,0 +1,10 @@
+namespace BattleManager
+{
+    public enum ComponentType
+    {
+        AttriComponent,
+        AIComponent,
+        NeighbourComponent,
+        MovementComponent
+    }
+}

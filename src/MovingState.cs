@@ -1,0 +1,11 @@
+namespace BattleManager
+{
+    public enum MovingState
+    {
+        IncrementWaypoint,
+        MoveToWaypoint,
+        ReachedGoal,
+        FutureCollision,
+        Stop
+    }
+}
