@@ -8,7 +8,7 @@ using Xunit;
 namespace BattleManager.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/jobs.md, each through Battle as the game joins it.
+    /// One test for each thing the library does, each through Battle as the game joins it.
     /// </summary>
     public class JobTests
     {
@@ -54,7 +54,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J1_MovesAroundABlockToTheDestination()
+        public void MovesAroundABlockToTheDestination()
         {
             var map = new Map(10, 10, 1.0f);
             var battle = new Battle(map);
@@ -78,7 +78,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J2_StopKeepsTheUnitWhereItIsAndTheSameOrderIsFollowedAgain()
+        public void StopKeepsTheUnitWhereItIsAndTheSameOrderIsFollowedAgain()
         {
             var battle = new Battle(new Map(10, 10, 1.0f));
             var unit = Unit(battle, 1.5f, 1.5f);
@@ -99,7 +99,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J3_AnOrderWithoutSpeedIsIgnored()
+        public void AnOrderWithoutSpeedIsIgnored()
         {
             var battle = new Battle(new Map(10, 10, 1.0f));
             var unit = Unit(battle, 1.5f, 1.5f, 0.0f);
@@ -114,7 +114,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J4_CrossingUnitsWaitAndBothArrive()
+        public void CrossingUnitsWaitAndBothArrive()
         {
             var battle = new Battle(new Map(12, 12, 1.0f));
             var a = Unit(battle, 1.5f, 5.5f);
@@ -137,7 +137,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J5_AnUnreachablePointBacksOffAndExcludesTheTarget()
+        public void AnUnreachablePointBacksOffAndExcludesTheTarget()
         {
             var battle = new Battle(new Map(12, 12, 1.0f));
             battle.AddBlock(0, new AABB(At(9, 9), At(10, 12)));
@@ -173,7 +173,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J6_ABlockAcrossThePathMakesTheUnitWalkAroundIt()
+        public void ABlockAcrossThePathMakesTheUnitWalkAroundIt()
         {
             var map = new Map(10, 10, 1.0f);
             var battle = new Battle(map);
@@ -194,7 +194,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J7_NeighboursAreLivingActorsOfTheLineWithinTenUnits()
+        public void NeighboursAreLivingActorsOfTheLineWithinTenUnits()
         {
             var battle = new Battle(new Map(30, 30, 1.0f), new Map(30, 30, 1.0f));
             var me = Unit(battle, 5, 5);
@@ -219,7 +219,7 @@ namespace BattleManager.Tests
         }
 
         [Fact]
-        public void J8_MapCellsFollowTheActorsLife()
+        public void MapCellsFollowTheActorsLife()
         {
             var line0 = new Map(10, 10, 1.0f);
             var line1 = new Map(10, 10, 1.0f);
