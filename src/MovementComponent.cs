@@ -632,7 +632,6 @@ namespace BattleManager
             {
                 if (actor.ActorID != _actor.ActorID)
                 {
-                    var movementComp = actor.GetComponent<MovementComponent>(ComponentType.MovementComponent);
                     var br = actor.Transform.Radius + _boundingRaduis;
                     var sqrbr = br * br;
                     if ((actor.Transform.Position - position).LengthSquared() < sqrbr)
@@ -701,7 +700,6 @@ namespace BattleManager
             if (waypoints.Count <= 1)
             {
                 _stuckedCount = MathHelper.Min(_stuckedCount, _maxStuckedCount);
-                var ai = _actor.GetComponent<AIComponent>(ComponentType.AIComponent);
                 if (SenseTarget != null)
                 {
                     _excludedActors.Add(SenseTarget.ActorID);
@@ -852,8 +850,6 @@ namespace BattleManager
         /// </summary>
         bool checkConnectivity(Vector3 startPos, Vector3 endPos, List<Actor> neighbours)
         {
-            var battleMap = _map;
-
             var delta = endPos - startPos;
 
             float mag = delta.Length();
@@ -973,9 +969,6 @@ namespace BattleManager
 
         bool checkConnectivityByBlock(Point start, Point end)
         {
-            var startGirdPos = _map.GetGridPosition(start.X, start.Y);
-            var endGirdPos = _map.GetGridPosition(end.X, end.Y);
-
             var x1 = start.X;
             var y1 = start.Y;
             var x2 = end.X;
